@@ -31,8 +31,8 @@ namespace Brimerel.MIP.Reader.MultiskanGO.ExecutionEngine {
 
             // The init step is appended first, so it runs before any step added later by
             // InitProtocol or by the cuvette query setup.
-            var initSteps = _stepCreator.CreateInitStep(this.CommandStepTimer);
-            this.ExecutableSteps.AddLast(initSteps);
+            var initStep = _stepCreator.CreateInitStep(this.CommandStepTimer);
+            this.ExecutableSteps.AddLast(initStep);
 
             var finStep = _stepCreator.CreateProtocolFinalizationStep(this.CommandStepTimer);
             this.ProtocolFinalizationCmds.Enqueue(finStep);
